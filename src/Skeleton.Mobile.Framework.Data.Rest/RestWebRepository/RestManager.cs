@@ -3,7 +3,6 @@ using Skeleton.Mobile.Framework.Data.Models.Exceptions;
 using Skeleton.Mobile.Framework.Device;
 using Skeleton.Mobile.Framework.Device.Exceptions;
 using Skeleton.Mobile.Framework.Error.Log;
-using Skeleton.Mobile.Framework.Tools.Nullable;
 
 using Newtonsoft.Json;
 using System;
