@@ -12,13 +12,17 @@ namespace Skeleton.Mobile.Framework.Device
     {
         /// <summary>
         /// Check whether the exception, or one of its inner exceptions, says that
-        /// the network or the server could not be reached
+        /// the network or the server could not be reached; a cancelled operation, as
+        /// at a timeout, is not such a failure, whatever socket error it wraps
         /// </summary>
         /// <param name="ex">Exception to check</param>
         public bool ExceptionIsNetworkNotAvailable(Exception ex)
         {
             for (var current = ex; current != null; current = current.InnerException)
             {
+                if (current is OperationCanceledException)
+                    return false;
+
                 if (current is HttpRequestException || current is SocketException)
                     return true;
 
