@@ -48,6 +48,8 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
 	{
 		private const string DefaultContentType = "application/json";
 
+        private const string DefaultInternetCheckUrl = "https://www.google.com";
+
         private int repeatCount;
 
         private int secondsTimeout;
@@ -82,6 +84,11 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
         /// </summary>
         public string ContentType { get; set; }
 
+        /// <summary>
+        /// Address that IsDeviceConnectedToInternet asks
+        /// </summary>
+        public string InternetCheckUrl { get; set; }
+
 
         #region Contructors
         /// <summary>
@@ -110,6 +117,7 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
 
             this.CustomHeaders = new Dictionary<string, string>();
             ContentType = DefaultContentType;
+            InternetCheckUrl = DefaultInternetCheckUrl;
         }
         #endregion
 
@@ -233,7 +241,7 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
 
                 try
                 {
-                    var tempData = await SendGetRequestWithRawResult(methodUrl, parameters, token, null, withoutOutput);
+                    var tempData = await SendGetRequestWithRawResult(methodUrl, parameters, token, null, withoutOutput, url);
 
                     output = await GetResult(tempData, withoutOutput);
 
@@ -243,7 +251,9 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
                     try
                     {
                         tryCommunicate = await
-                            HandleException(ex, token, methodUrl, repetWithWebException, url);
+                            HandleException(ex, token, methodUrl, repetWithWebException);
+                        if (tryCommunicate && !String.IsNullOrEmpty(AlternateRestServiceUrl))
+                            url = AlternateRestServiceUrl;
                     }
                     catch(Exception er)
                     {
@@ -393,7 +403,9 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
                     {
                         tryCommunicate = await
                             HandleException(ex, token, methodUrl,
-                                          repetWithWebException, url);
+                                          repetWithWebException);
+                        if (tryCommunicate && !String.IsNullOrEmpty(AlternateRestServiceUrl))
+                            url = AlternateRestServiceUrl;
                     }
                     catch (Exception er)
                     {
@@ -537,7 +549,9 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
                     try
                     {
                         tryCommunicate = await
-                          HandleException(er, token, methodUrl, repetWithWebException, url);
+                          HandleException(er, token, methodUrl, repetWithWebException);
+                        if (tryCommunicate && !String.IsNullOrEmpty(AlternateRestServiceUrl))
+                            url = AlternateRestServiceUrl;
                     }
                     catch(Exception ex)
                     {
@@ -682,7 +696,9 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
                     try
                     {
                         tryCommunicate = await
-                          HandleException(er, token, methodUrl, repetWithWebException, url);
+                          HandleException(er, token, methodUrl, repetWithWebException);
+                        if (tryCommunicate && !String.IsNullOrEmpty(AlternateRestServiceUrl))
+                            url = AlternateRestServiceUrl;
                     }
                     catch (Exception ex)
                     {
@@ -708,7 +724,7 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
                 {
 
                     httpClient.Client.DefaultRequestHeaders.Clear();
-                    var response = await httpClient.Client.GetAsync("https://www.google.com");
+                    var response = await httpClient.Client.GetAsync(InternetCheckUrl);
 
                     return response.IsSuccessStatusCode;
                 }
@@ -789,15 +805,19 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
                                                         string parameters,
                                                         CancellationToken token,
                                                         Encoding encoding = null,
-                                                        bool withoutOutput = false)
+                                                        bool withoutOutput = false,
+                                                        string restServiceURL = "")
         {
             if (encoding == null)
                 encoding = Encoding.UTF8;
 
+            if (string.IsNullOrEmpty(restServiceURL))
+                restServiceURL = RestServiceUrl;
+
             await ErrorLog.Instance.AddRecord(ErrorTypes.Operation,
                                       string.Format(
                                       "RestServiceUrl: {0}, MethodUrl: {1}, Encoding: {2}"
-                                      , RestServiceUrl
+                                      , restServiceURL
                                       , methodUrl
                                       , encoding),
                                 "Send Request",
@@ -805,7 +825,7 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
 
             string output = null;
 
-            var url = RestServiceUrl + methodUrl + parameters;
+            var url = restServiceURL + methodUrl + parameters;
 
             HttpResponseMessage response = null;
 
@@ -1071,8 +1091,7 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
         private async Task<bool> HandleException(Exception ex, 
                                                   CancellationToken token,
                                                   string methodUrl,
-                                                 bool repeatWithWebException,
-                                                 string url)
+                                                 bool repeatWithWebException)
         {
             if (ContainsConnectionLostError(ex))
             {
@@ -1084,7 +1103,7 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
                 if (result)
                 {
                     if (repeatWithWebException)
-                        return TryMoreCalls(ex, token, ref this.repeatCount, url);
+                        return TryMoreCalls(ex, token, ref this.repeatCount);
                     else
                         throw ex;
                 }
@@ -1102,12 +1121,8 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
 
         private bool TryMoreCalls(Exception ex,
                                   CancellationToken token,
-                                  ref int repeatCount,
-                                  string url)
+                                  ref int repeatCount)
         {
-            if (!String.IsNullOrEmpty(AlternateRestServiceUrl))
-                url = AlternateRestServiceUrl;
-
             repeatCount--;
 
             if (repeatCount > 0)
@@ -1233,6 +1248,15 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
                                                       authorization);
         }
         #endregion
+
+        /// <summary>
+        /// Address that IsDeviceConnectedToInternet asks
+        /// </summary>
+        public string InternetCheckUrl
+        {
+            get { return this.restManager.InternetCheckUrl; }
+            set { this.restManager.InternetCheckUrl = value; }
+        }
 
         public Task SetTimeout(int timeSec)
         {
