@@ -944,7 +944,7 @@ namespace Skeleton.Mobile.Framework.Data.Rest.RestWebRepository
             {
                 using (var httpClient = await HttpClientStorage.GetSafetyHttpClient(secondsTimeout))
                 {
-                    var requestMessage = new HttpRequestMessage(new HttpMethod("DELETE"), url)
+                    var requestMessage = new HttpRequestMessage(HttpMethod.Delete, url)
                     {
                         Content = content
                     };
